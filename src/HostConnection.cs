@@ -16,6 +16,7 @@ public sealed class HostConnection(bool unattended, string password, string secr
     readonly ClientWebSocket socket = new();
     readonly CancellationTokenSource stop = new();
     readonly SemaphoreSlim sending = new(1, 1);
+    readonly byte[] chunk = new byte[16384];
     volatile bool connected, ended;
 
     public bool CanApplyInput => connected && !ended && control();
@@ -84,7 +85,6 @@ public sealed class HostConnection(bool unattended, string password, string secr
     async Task<Message?> Receive()
     {
         using var buffer = new MemoryStream();
-        var chunk = new byte[16384];
         while (true)
         {
             var result = await socket.ReceiveAsync(chunk, stop.Token);

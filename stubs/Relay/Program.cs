@@ -14,6 +14,7 @@ listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"Relay en ws://127.0.0.1:{port}/");
 var sending = new SemaphoreSlim(1, 1);
+var readable = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 WebSocket? host = null;
 var joined = false;
 var frames = 0;
@@ -57,7 +58,7 @@ while (true)
                 File.WriteAllBytes(path, Convert.FromBase64String((string)message["data"]!));
                 message["data"] = path;
             }
-            Console.WriteLine(message.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+            Console.WriteLine(message.ToJsonString(readable));
             if (type != "register") continue;
             var code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
             Console.WriteLine($"Equipo {message["name"]}: código {code}");
