@@ -14,6 +14,7 @@ listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"Relay en ws://127.0.0.1:{port}/");
 var sending = new SemaphoreSlim(1, 1);
+var chunk = new byte[65536];
 var readable = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 WebSocket? host = null;
 var joined = false;
@@ -85,10 +86,9 @@ async Task Send(WebSocket socket, string? line)
     finally { sending.Release(); }
 }
 
-static async Task<string?> Receive(WebSocket socket)
+async Task<string?> Receive(WebSocket socket)
 {
     using var buffer = new MemoryStream();
-    var chunk = new byte[65536];
     WebSocketReceiveResult result;
     do
     {
